@@ -224,6 +224,7 @@ namespace Agent.Core.Ollama
                 .Select(m => m.Content.Trim())
                 .FirstOrDefault(m => !string.IsNullOrWhiteSpace(m)
                     && !m.StartsWith("Please greet", StringComparison.OrdinalIgnoreCase)
+                    && !m.StartsWith("Greet the user", StringComparison.OrdinalIgnoreCase)
                     && !m.Equals("hello", StringComparison.OrdinalIgnoreCase));
 
             // If no user message qualifies, use the first non-blank message of any role. If there

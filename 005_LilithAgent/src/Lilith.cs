@@ -70,6 +70,25 @@ public class Lilith
         return welcomeInput;
     }
 
+    /// <summary>Readies the client and tools for work handed in by a manager, without banner or greeting.</summary>
+    public async Task PrepareWorkerAsync(bool startServerIfNotRunning = false)
+    {
+        if (IsBooted)
+            return;
+
+        await InitializeOllamaAsync(startServerIfNotRunning);
+        IsBooted = true;
+    }
+
+    /// <summary>Runs one task from a manager and returns the worker's reply.</summary>
+    public async Task<string> RunTaskAsync(string message)
+    {
+        if (!IsBooted)
+            await PrepareWorkerAsync();
+
+        return await ChatAsync(message);
+    }
+
     /// <summary>Sends a greeting prompt so the model decides what to say via tools/prompt.</summary>
     public Task<string> GreetAsync()
     {
