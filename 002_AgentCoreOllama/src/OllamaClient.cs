@@ -301,20 +301,8 @@ public class OllamaClient
     }
 
     /// <summary>Runs a memory tool on <see cref="Memory"/> as it is now, since the host may re-point it after boot.</summary>
-    private string UseMemory(string argumentsJson, Func<HierarchicalVectorMemory, string, string> action)
-    {
-        if (Memory == null)
-            return "Error: Memory system is not initialized.";
-
-        try
-        {
-            return action(Memory, argumentsJson);
-        }
-        catch (Exception ex)
-        {
-            return "Error: " + ex.Message;
-        }
-    }
+    private string UseMemory(string argumentsJson, Func<HierarchicalVectorMemory, string, string> action) =>
+        Memory == null ? "Error: Memory system is not initialized." : action(Memory, argumentsJson);
 
     private static string? ReadArgument(string argumentsJson, string name)
     {

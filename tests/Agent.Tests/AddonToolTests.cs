@@ -69,12 +69,13 @@ public class AddonToolTests
     }
 
     [Fact]
-    public void ClockTools_AnswerFromTheLocalClock_AndUnknownToolsGiveAnError()
+    public void ClockTools_AnswerFromTheLocalClock_AndUnknownOrThrowingToolsGiveAnError()
     {
         var registry = Registry();
 
         Assert.Matches(@"^\d\d:\d\d:\d\d$", registry.Invoke("get_time", "{}"));
-        Assert.Contains(DateTime.Now.ToString("yyyy-MM-dd"), registry.Invoke("get_date", ""));
+        Assert.Contains(DateTime.Now.ToString("yyyy-MM-dd"), registry.Invoke("get_date", "{}"));
         Assert.Equal("Error: Unknown tool 'fly'.", registry.Invoke("fly", "{}"));
+        Assert.StartsWith("Error: Tool 'get_weather' failed:", registry.Invoke("get_weather", "[]"));
     }
 }

@@ -37,7 +37,7 @@ public class ToolRegistry
 
         try
         {
-            return tool.Invoke(string.IsNullOrWhiteSpace(argumentsJson) ? "{}" : argumentsJson);
+            return tool.Invoke(argumentsJson);
         }
         catch (Exception ex)
         {
