@@ -20,7 +20,8 @@ namespace Agent.Core.Ollama
             {
                 // Any exception, such as a refused connection or timeout, yields false instead of
                 // propagating.
-                return (await http.GetAsync(url)).IsSuccessStatusCode;
+                using var response = await http.GetAsync(url);
+                return response.IsSuccessStatusCode;
             }
             catch { return false; }
         }

@@ -179,13 +179,16 @@ public class Eve
         if (input.Equals("/history", StringComparison.OrdinalIgnoreCase)
             || input.StartsWith("/history ", StringComparison.OrdinalIgnoreCase))
         {
-            return (TryCatchExtensions.ReturnTrueTryCatch(() => HandleHistoryCommand(input), new CatchLog("History", "History command failed.", Logger)), null);
+            // A failed command is only logged; the chat goes on.
+            TryCatchExtensions.TryCatchCustomMessage(new CatchLog("History", "History command failed.", Logger), () => HandleHistoryCommand(input));
+            return (true, null);
         }
 
         return input.ToLowerInvariant() switch
         {
             "exit" => (false, null),
-            "/new" => (TryCatchExtensions.ReturnTrueTryCatch(NewConversation, new CatchLog("System", "Failed to start new conversation.", Logger)), null),
+            // A failed /new is only logged; the chat goes on.
+            "/new" => (TryCatchExtensions.ReturnTrueTryCatch(NewConversation, new CatchLog("System", "Failed to start new conversation.", Logger)) || true, null),
             _ => await HandleChatInputAsync(input)
         };
     }

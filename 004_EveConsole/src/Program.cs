@@ -61,9 +61,15 @@ internal class Program
         {
             eve.Logger.Write("Input", $"You: ", "#00FF00");
             var input = Console.ReadLine()?.Trim();
-            // Blank input, or end of input where ReadLine returns null, just prompts again and
-            // never reaches the agent.
-            if (string.IsNullOrEmpty(input))
+            // End of input, where ReadLine returns null, ends the chat as "exit" does, so the
+            // conversation is still saved. Blank input just prompts again and never reaches the
+            // agent.
+            if (input == null)
+            {
+                break;
+            }
+
+            if (input.Length == 0)
             {
                 continue;
             }

@@ -210,21 +210,22 @@ public class Lilith
         if (input.Equals("/history", StringComparison.OrdinalIgnoreCase) ||
             input.StartsWith("/history ", StringComparison.OrdinalIgnoreCase))
         {
-            var historyCommandSucceeded = TryCatchExtensions.ReturnTrueTryCatch(
-                () => HandleHistoryCommand(input),
-                new CatchLog("History", "History command failed.", Logger));
+            TryCatchExtensions.TryCatchCustomMessage(
+                new CatchLog("History", "History command failed.", Logger),
+                () => HandleHistoryCommand(input));
 
-            // keepGoing mirrors whether the command ran without throwing.
-            return (historyCommandSucceeded, null);
+            // A failed command is only logged; the chat goes on.
+            return (true, null);
         }
 
         // Case-insensitive exact match with no trimming, so " exit" is sent to the model.
         return input.ToLowerInvariant() switch
         {
             "exit" => (false, null),
+            // A failed /new is only logged; the chat goes on.
             "/new" => (TryCatchExtensions.ReturnTrueTryCatch(
                 () => NewConversation(),
-                new CatchLog("System", "Failed to start new conversation.", Logger)), null),
+                new CatchLog("System", "Failed to start new conversation.", Logger)) || true, null),
             _ => await HandleChatInputAsync(input)
         };
     }

@@ -76,6 +76,7 @@ public class AddonToolTests
         Assert.Matches(@"^\d\d:\d\d:\d\d$", registry.Invoke("get_time", "{}"));
         Assert.Contains(DateTime.Now.ToString("yyyy-MM-dd"), registry.Invoke("get_date", "{}"));
         Assert.Equal("Error: Unknown tool 'fly'.", registry.Invoke("fly", "{}"));
-        Assert.StartsWith("Error: Tool 'get_weather' failed:", registry.Invoke("get_weather", "[]"));
+        registry.Register(new AgentTool("fail", "Always throws.", _ => throw new IOException("disk full"), null));
+        Assert.Equal("Error: Tool 'fail' failed: disk full", registry.Invoke("fail", "{}"));
     }
 }

@@ -34,6 +34,14 @@ public class EveTests
         Assert.Contains("1. Plan a picnic (", output.Result);
         Assert.EndsWith("Goodbye.\n", output.Result);
         Assert.Equal(2, Directory.GetFiles(history, "*.xml").Length);
+
+        // Input that ends without "exit" ends the chat and still saves it.
+        using var closed = Process.Start(start)!;
+        closed.StandardInput.Close();
+        var closedOutput = closed.StandardOutput.ReadToEndAsync();
+        Assert.True(closed.WaitForExit(60_000));
+        Assert.EndsWith("Goodbye.\n", await closedOutput);
+        Assert.Equal(3, Directory.GetFiles(history, "*.xml").Length);
     }
 
     [Fact]

@@ -65,7 +65,7 @@ public static class ChangeVoiceTool
                 return prop.GetString()?.Trim() ?? "";
             }
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             // fall through
         }

@@ -61,7 +61,7 @@ public static class GetWeatherTool
                 return prop.GetString()?.Trim() ?? "";
             }
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             // fall through
         }

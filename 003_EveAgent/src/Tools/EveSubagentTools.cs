@@ -110,7 +110,7 @@ public static class EveSubagentTools
 
             return true;
         }
-        catch (JsonException ex)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             error = $"Error: invalid JSON — {ex.Message}";
             return false;
@@ -141,7 +141,7 @@ public static class EveSubagentTools
 
             return true;
         }
-        catch (JsonException ex)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             error = $"Error: invalid JSON — {ex.Message}";
             return false;

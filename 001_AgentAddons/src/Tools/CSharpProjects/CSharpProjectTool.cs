@@ -216,8 +216,9 @@ public abstract class CSharpProjectTool : ICSharpProject
 
             return true;
         }
-        catch (JsonException ex)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
+            // InvalidOperationException: "name" or "output" is not a JSON string.
             error = $"Error: Invalid JSON arguments — {ex.Message}";
             return false;
         }

@@ -49,11 +49,11 @@ public static class GetWeatherTool
         try
         {
             using var doc = JsonDocument.Parse(argumentsJson);
-            // A missing "city" or malformed JSON yields "", which Invoke reports as the
-            // missing-city error.
+            // A missing or non-string "city", or malformed JSON, yields "", which Invoke reports
+            // as the missing-city error.
             return doc.RootElement.TryGetProperty("city", out var el) ? el.GetString()?.Trim() ?? "" : "";
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return "";
         }
