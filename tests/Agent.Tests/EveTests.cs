@@ -15,7 +15,7 @@ public class EveTests
     {
         var history = TestHost.UseFreshHistory();
         new ChatHistoryStore(history).SaveSession("earlier", "gemma4", [new ChatMessage("user", "Plan a picnic", null, null, null, null)]);
-        var start = new ProcessStartInfo("dotnet", [TestHost.Program("004_EveConsole", "EveConsole")])
+        var start = new ProcessStartInfo("dotnet", [TestHost.Program("EveConsole", "EveConsole")])
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
