@@ -14,9 +14,8 @@ internal class Program
                     ?? Environment.GetEnvironmentVariable("LILITH_MODEL")
                     ?? "gemma4";
         Console.Title = $"Eve — {model} Chat";
-        var credentials = new EveCredentials(model,
-            "You are Eve, a management agent. You NEVER perform tasks yourself and you do NOT have get_time or get_date. Lilith workers are your subagents — they alone run worker tools. For every user request that needs facts or actions: (1) list_lilith_subagents to see existing workers, (2) spawn_lilith if no suitable worker exists, (3) talk_to_lilith to delegate the task, (4) summarize the worker reply for the user. Example: for 'what time is it?' spawn a time-worker if needed, then talk_to_lilith asking for the current local time. Greet the user warmly when the conversation begins.");
-        var speaker = new Action<LogEntry>(entry =>
+        var credentials = new EveCredentials(model, Eve.Agent.Eve.DefaultSystemPrompt);
+        var onLog = new Action<LogEntry>(entry =>
         {
             entry.Type.Handle(
                 StreamStart: () => Console.Write(entry.Description),
@@ -36,7 +35,7 @@ internal class Program
                 });
         });
 
-        var eve = new Eve.Agent.Eve(speaker, credentials);
+        var eve = new Eve.Agent.Eve(onLog, credentials);
         KokoroTts? tts = null;
         try
         {

@@ -59,7 +59,7 @@ public class Lilith
 
         // The greeting turn doubles as a first round trip through the model and tools. Its reply
         // is what BootAsync returns.
-        var welcomeInput = await GreetAsync();
+        var greeting = await GreetAsync();
         // Runs after the greeting so that a boot whose client, system prompt or context size never
         // materialised fails loudly instead of reporting IsBooted.
         EnsureChatReadiness();
@@ -67,7 +67,7 @@ public class Lilith
         Logger.WriteLine("System", "", "#FFFFFF");
         IsBooted = true;
 
-        return welcomeInput;
+        return greeting;
     }
 
     /// <summary>Readies the client and tools for work handed in by a manager, without banner or greeting.</summary>
@@ -193,12 +193,12 @@ public class Lilith
         if (History.Count < 2) return;
         // The second-to-last entry's tokens are printed as the prompt count and the last entry's
         // as the completion count. A missing count is shown as 0.
-        var response = History[^2];
-        var assistant = History[^1];
-        if (response.Tokens.HasValue || assistant.Tokens.HasValue)
+        var prompt = History[^2];
+        var completion = History[^1];
+        if (prompt.Tokens.HasValue || completion.Tokens.HasValue)
         {
             Logger.WriteLine("Tokens",
-                $"prompt: {response.Tokens ?? 0}  completion: {assistant.Tokens ?? 0}  total: {(response.Tokens ?? 0) + (assistant.Tokens ?? 0)}",
+                $"prompt: {prompt.Tokens ?? 0}  completion: {completion.Tokens ?? 0}  total: {(prompt.Tokens ?? 0) + (completion.Tokens ?? 0)}",
                 "#808080");
         }
     }
@@ -234,8 +234,8 @@ public class Lilith
     {
         try
         {
-            var welcomeInput = await ChatAsync(input);
-            return (true, welcomeInput);
+            var reply = await ChatAsync(input);
+            return (true, reply);
         }
         catch (Exception ex)
         {
@@ -414,7 +414,7 @@ public class Lilith
             // Paths under user/ are stored in memory instead of on disk, so a model that picks the
             // file tool for a user fact still lands it in memory.
             if (IsMemoryNamespacePath(path))
-                return StoreViaMemoryAsync(path, content);
+                return StoreViaMemory(path, content);
 
             var targetPath = GetSafePath(Workspace.OutputFolder, path);
             if (targetPath == null)
@@ -530,7 +530,7 @@ public class Lilith
         return sb.ToString();
     }
 
-    private string StoreViaMemoryAsync(string path, string content)
+    private string StoreViaMemory(string path, string content)
     {
         if (_client?.Memory is null)
             return "Error: Memory system is not initialized.";

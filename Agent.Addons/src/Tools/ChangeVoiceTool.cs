@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Agent.Core.ToolCalling;
-using Agent.Addons.Tools;
 
 namespace Agent.Addons.Tools;
 

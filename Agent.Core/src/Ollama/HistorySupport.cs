@@ -84,18 +84,18 @@ namespace Agent.Core.Ollama
                 })
                 .ToList();
 
-            var designatedNow = DateTimeOffset.Now;
+            var now = DateTimeOffset.Now;
             // Keep the original creation time when this session file already exists. It has to be
             // read before Save overwrites the file, and a missing or unreadable file falls back to
             // now.
-            var createdAt = ReadCreatedAt(path) ?? designatedNow;
+            var createdAt = ReadCreatedAt(path) ?? now;
             var doc = new XDocument(
                 new XElement("chatSession",
                     new XAttribute("id", id),
                     new XAttribute("title", MakeTitle(messages)),
                     new XAttribute("model", model),
                     new XAttribute("createdAt", createdAt.ToString("O")),
-                    new XAttribute("updatedAt", designatedNow.ToString("O")),
+                    new XAttribute("updatedAt", now.ToString("O")),
                     new XElement("messages",
                         messages.Select(m => new XElement("message",
                             new XAttribute("role", m.Role),

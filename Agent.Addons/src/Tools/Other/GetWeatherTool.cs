@@ -1,4 +1,3 @@
-using System;
 using System.Text.Json;
 using Agent.Core.ToolCalling;
 
@@ -37,11 +36,11 @@ public static class GetWeatherTool
         // hashes per process, so a city's result stays the same only within one run.
         var hash = city.GetHashCode(StringComparison.OrdinalIgnoreCase);
         var descriptors = new[] { "Sunny", "Partly cloudy", "Light rain", "Clear", "Overcast" };
-        var c = descriptors[Math.Abs(hash) % descriptors.Length];
+        var sky = descriptors[Math.Abs(hash) % descriptors.Length];
         // The temperature is always between 10 and 29. For example, a hash of 47 picks "Light
         // rain" (47 % 5 = 2) and gives 10 + 47 % 20 = 17°C.
         var temp = 10 + Math.Abs(hash) % 20;
-        return $"Example weather for {city}: {c}, about {temp}°C (demo data from Agent-Addons).";
+        return $"Example weather for {city}: {sky}, about {temp}°C (demo data from Agent-Addons).";
     }
 
     private static string ParseCity(string argumentsJson)
